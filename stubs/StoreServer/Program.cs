@@ -1,0 +1,2 @@
+// A stand-in for the store server: see StoreServer.cs.
+CalriRen.Stubs.StoreServer.Create(args).Run();
