@@ -147,7 +147,6 @@ public sealed class CalriRenApi : IDisposable
             string? error = null;
             try { error = (await response.Content.ReadFromJsonAsync<ErrorDto>(Json.Options, ct))?.Error; }
             catch (JsonException) { }
-            catch (NotSupportedException) { }
             var message = string.IsNullOrWhiteSpace(error)
                 ? $"The store server answered {(int)response.StatusCode} ({response.ReasonPhrase})."
                 : error;
