@@ -73,18 +73,9 @@ public sealed class CalriRenApi : IDisposable
     {
         using var response = await SendAsync(HttpMethod.Get, BuildRoute(slug, version, "package"), null, ct,
             HttpCompletionOption.ResponseHeadersRead);
-        var total = response.Content.Headers.ContentLength ?? 0;
         await using var input = await response.Content.ReadAsStreamAsync(ct);
         await using var output = File.Create(path);
-        var buffer = new byte[81920];
-        long done = 0;
-        int read;
-        while ((read = await input.ReadAsync(buffer, ct)) > 0)
-        {
-            await output.WriteAsync(buffer.AsMemory(0, read), ct);
-            done += read;
-            progress?.Report(new DownloadProgress(done, Math.Max(total, done), "Downloading"));
-        }
+        await Package.CopyAsync(input, output, response.Content.Headers.ContentLength ?? 0, "Downloading", progress, ct);
     }
 
     public async Task<byte[]> GetContentKeyAsync(string slug, string version, CancellationToken ct = default)

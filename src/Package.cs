@@ -19,18 +19,27 @@ public static class Package
             using var aes = Aes.Create();
             await using var output = File.Create(zipPath);
             await using var plain = new CryptoStream(output, aes.CreateDecryptor(key, iv), CryptoStreamMode.Write);
-            var buffer = new byte[81920];
-            int read;
-            while ((read = await input.ReadAsync(buffer, ct)) > 0)
-            {
-                await plain.WriteAsync(buffer.AsMemory(0, read), ct);
-                progress?.Report(new DownloadProgress(input.Position, input.Length, "Decrypting"));
-            }
+            await CopyAsync(input, plain, input.Length - iv.Length, "Decrypting", progress, ct);
             await plain.FlushFinalBlockAsync(ct);
         }
         catch (CryptographicException)
         {
             throw new CalriRenApiException("This game's package couldn't be decrypted. Try installing it again.");
+        }
+    }
+
+    /// <summary>Copies a stream, reporting <paramref name="phase"/> by bytes copied.</summary>
+    internal static async Task CopyAsync(Stream input, Stream output, long total, string phase,
+        IProgress<DownloadProgress>? progress, CancellationToken ct)
+    {
+        var buffer = new byte[81920];
+        long done = 0;
+        int read;
+        while ((read = await input.ReadAsync(buffer, ct)) > 0)
+        {
+            await output.WriteAsync(buffer.AsMemory(0, read), ct);
+            done += read;
+            progress?.Report(new DownloadProgress(done, Math.Max(total, done), phase));
         }
     }
 }
