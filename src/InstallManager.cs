@@ -248,10 +248,14 @@ public sealed class InstallManager
     private void SaveManifest()
     {
         List<InstalledGame> snapshot;
-        // Snapshot under the lock, write outside it; sorted by title for a stable file.
-        lock (_lock) snapshot = _installed.Values.OrderBy(g => g.Title).ToList();
-        File.WriteAllText(_settings.InstalledManifestPath,
-            JsonSerializer.Serialize(snapshot, Json.Options));
+        // Snapshot and write under the lock, so an older snapshot can't be written last;
+        // sorted by title for a stable file.
+        lock (_lock)
+        {
+            snapshot = _installed.Values.OrderBy(g => g.Title).ToList();
+            File.WriteAllText(_settings.InstalledManifestPath,
+                JsonSerializer.Serialize(snapshot, Json.Options));
+        }
     }
 
     private static string Sanitize(string s)
