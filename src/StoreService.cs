@@ -114,11 +114,11 @@ public sealed class StoreService : IDisposable
 
         // Existing items are kept and updated by slug so bindings to them survive a refresh.
         // Duplicate slugs in Games would throw here.
-        var byslug = Games.ToDictionary(g => g.Slug);
+        var bySlug = Games.ToDictionary(g => g.Slug);
         var list = new List<GameItem>();
         foreach (var dto in dtos)
         {
-            if (byslug.TryGetValue(dto.Slug, out var existing))
+            if (bySlug.TryGetValue(dto.Slug, out var existing))
             {
                 existing.Update(dto, Installs.Get(dto.Slug));
                 list.Add(existing);
