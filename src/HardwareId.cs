@@ -12,9 +12,9 @@ public static class HardwareId
 {
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool GetVolumeInformationW(
-        string? rootPathName, System.Text.StringBuilder? volumeNameBuffer, int volumeNameSize,
+        string? rootPathName, StringBuilder? volumeNameBuffer, int volumeNameSize,
         out uint volumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags,
-        System.Text.StringBuilder? fileSystemNameBuffer, int fileSystemNameSize);
+        StringBuilder? fileSystemNameBuffer, int fileSystemNameSize);
 
     public static string Compute()
     {
