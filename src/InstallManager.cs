@@ -247,12 +247,11 @@ public sealed class InstallManager
 
     private void SaveManifest()
     {
-        List<InstalledGame> snapshot;
         // Snapshot and write under the lock, so an older snapshot can't be written last;
         // sorted by title for a stable file.
         lock (_lock)
         {
-            snapshot = _installed.Values.OrderBy(g => g.Title).ToList();
+            var snapshot = _installed.Values.OrderBy(g => g.Title).ToList();
             File.WriteAllText(_settings.InstalledManifestPath,
                 JsonSerializer.Serialize(snapshot, Json.Options));
         }
